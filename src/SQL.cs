@@ -75,7 +75,7 @@ namespace csharpdata
 		}
 		public SqlDataAdapter GetDataAdapter(string sSQL, Failure SilentFail)
 		{
-			using(SqlConnection oConnection = GetConnection(SilentFail))
+			SqlConnection oConnection = GetConnection(SilentFail);
 			{
 				try
 				{
@@ -153,7 +153,7 @@ namespace csharpdata
 		}
 		public SqlCommand GetCommand(string sSQL, Failure SilentFail)
 		{
-			using(SqlConnection oConnection = GetConnection(Failure.Silent))
+			SqlConnection oConnection = GetConnection(Failure.Silent);
 			{
 				try
 				{
@@ -262,7 +262,7 @@ namespace csharpdata
 										
 						using(SqlCommand selectCommand = GetCommand("SELECT Scope_Identity()"))
 						{
-							int PK_ID = GetScalar(sql, 0);
+							int PK_ID = Convert.ToInt32(selectCommand.ExecuteScalar());
 							return GetDataRow("select * from "+sTable+" where "+sKeyField+"="+PK_ID);
 						}
 					}
@@ -604,13 +604,19 @@ namespace csharpdata
                 CKEY_QUESTION_RESULT            = 4004,
             }
 
+			private SQL oSQL;
+
+			public LastKey(string sConnection)
+			{
+				oSQL = new SQL(sConnection);
+			}
 
 			public object GetNextKey(enumLastKey Index)
 			{
 				int result;
 
 				SqlCommand CountCommand;
-				CountCommand = new SQL("").GetCommand("SELECT COUNT(*) FROM LastKey WHERE Type = " + (int) Index);
+				CountCommand = oSQL.GetCommand("SELECT COUNT(*) FROM LastKey WHERE Type = " + (int) Index);
 				try
 				{
 					// Read the data from the database
@@ -618,10 +624,10 @@ namespace csharpdata
 
 					if (count == 0)
 					{
-						using(SqlCommand InsertCommand = new SQL("").GetCommand("INSERT LastKey(Type,LastKey,TableName) VALUES(@Type, @LastKey, @TableName)"))
+						using(SqlCommand InsertCommand = oSQL.GetCommand("INSERT LastKey(Type,LastKey,TableName) VALUES(@Type, @LastKey, @TableName)"))
 						{
 							InsertCommand.Parameters.Add(new SqlParameter("@Type", (int) Index));
-							InsertCommand.Parameters.Add(new SqlParameter("@LastKey", System.Data.SqlDbType.BigInt));
+							InsertCommand.Parameters.Add(new SqlParameter("@LastKey", System.Data.SqlDbType.BigInt)).Value = 0;
 							InsertCommand.Parameters.Add(new SqlParameter("@TableName", GetTableName(Index)));
 							InsertCommand.ExecuteNonQuery();
 						}
@@ -632,11 +638,11 @@ namespace csharpdata
 					if (CountCommand!=null)
 						CountCommand.Dispose();
 				}
-				using(SqlCommand UpdateCommand = new SQL("").GetCommand("UPDATE LastKey SET LastKey = LastKey + 1 WHERE Type = " + (int) Index))
+				using(SqlCommand UpdateCommand = oSQL.GetCommand("UPDATE LastKey SET LastKey = LastKey + 1 WHERE Type = " + (int) Index))
 				{
 					UpdateCommand.ExecuteScalar();
 				}
-				using(SqlCommand ReadCommand = new SQL("").GetCommand("SELECT LastKey FROM LastKey WHERE Type = " + (int) Index))
+				using(SqlCommand ReadCommand = oSQL.GetCommand("SELECT LastKey FROM LastKey WHERE Type = " + (int) Index))
 				{
 					result = (int)ReadCommand.ExecuteScalar();
 				}
