@@ -190,19 +190,19 @@ namespace csharpdata
 
 		public string GetScalar (string sSQL) { return GetScalar (sSQL, string.Empty); }
 		public string GetScalar (string sSQL, string defaultValue)
-		{ object result = GetScalar (sSQL, Failure.Silent); return (result!=null)?result.ToString():defaultValue; }
+		{ object result = GetScalar (sSQL, Failure.Silent); return (result!=null && result!=DBNull.Value)?result.ToString():defaultValue; }
 
 		public int	GetScalar (string sSQL, int defaultValue) 
-		{object result = GetScalar(sSQL, Failure.Silent); return (result!=null)?(int)result:(defaultValue);}
+		{object result = GetScalar(sSQL, Failure.Silent); return (result!=null && result!=DBNull.Value)?Convert.ToInt32(result):(defaultValue);}
 		
 		public double GetScalar (string sSQL, double defaultValue) 
-		{object result = GetScalar(sSQL, Failure.Silent); return (result!=null)?(double)result:(defaultValue);}
+		{object result = GetScalar(sSQL, Failure.Silent); return (result!=null && result!=DBNull.Value)?Convert.ToDouble(result):(defaultValue);}
 
 		public bool GetScalar (string sSQL, bool defaultValue) 
-		{object result = GetScalar(sSQL, Failure.Silent); return (result!=null)?(bool)result:(defaultValue);}
+		{object result = GetScalar(sSQL, Failure.Silent); return (result!=null && result!=DBNull.Value)?Convert.ToBoolean(result):(defaultValue);}
 
 		public DateTime GetScalar (string sSQL, DateTime defaultValue) 
-		{object result = GetScalar(sSQL, Failure.Silent); return (result!=null)?(DateTime)result:(defaultValue);}
+		{object result = GetScalar(sSQL, Failure.Silent); return (result!=null && result!=DBNull.Value)?Convert.ToDateTime(result):(defaultValue);}
 
 		public void ExecuteSQL (string sSQL)
 		{ ExecuteSQL (sSQL, Failure.Silent); }
@@ -281,7 +281,8 @@ namespace csharpdata
 			/// <param name="oInputDataRow">Datarow containings data to be updated</param>
 			/// <param name="sTable">table to insert data into</param>
 			/// <param name="sKeyField">primary key field that may have been inserted automatically in table</param>
-			public void UpdateDataRow(DataRow oInputDataRow, string sTable, string sKeyField)
+			/// <returns>true when the row was updated, false on an error or when no row has that key</returns>
+			public bool UpdateDataRow(DataRow oInputDataRow, string sTable, string sKeyField)
 			{
 				//where we grab the data to update
 				string sql="select * from "+sTable+" where "+sKeyField+" = @KeyValue";
@@ -299,10 +300,11 @@ namespace csharpdata
 						oDataRow = oDataSet.Tables[0].Rows[0];
 						oDataRow.ItemArray = oInputDataRow.ItemArray;
 						updateAdapter.Update(oDataSet);	
+						return true;
 					}
 					catch
 					{
-						
+						return false;
 					}
 				
 				
@@ -605,6 +607,7 @@ namespace csharpdata
             }
 
 			private SQL oSQL;
+			private static readonly object oKeyLock = new object();
 
 			public LastKey(string sConnection)
 			{
@@ -613,40 +616,44 @@ namespace csharpdata
 
 			public object GetNextKey(enumLastKey Index)
 			{
-				int result;
-
-				SqlCommand CountCommand;
-				CountCommand = oSQL.GetCommand("SELECT COUNT(*) FROM LastKey WHERE Type = " + (int) Index);
-				try
+				// one caller at a time, so that no two callers insert the same type or get the same key
+				lock (oKeyLock)
 				{
-					// Read the data from the database
-					int count = (int) CountCommand.ExecuteScalar();
+					int result;
 
-					if (count == 0)
+					SqlCommand CountCommand;
+					CountCommand = oSQL.GetCommand("SELECT COUNT(*) FROM LastKey WHERE Type = " + (int) Index);
+					try
 					{
-						using(SqlCommand InsertCommand = oSQL.GetCommand("INSERT LastKey(Type,LastKey,TableName) VALUES(@Type, @LastKey, @TableName)"))
+						// Read the data from the database
+						int count = (int) CountCommand.ExecuteScalar();
+
+						if (count == 0)
 						{
-							InsertCommand.Parameters.Add(new SqlParameter("@Type", (int) Index));
-							InsertCommand.Parameters.Add(new SqlParameter("@LastKey", System.Data.SqlDbType.BigInt)).Value = 0;
-							InsertCommand.Parameters.Add(new SqlParameter("@TableName", GetTableName(Index)));
-							InsertCommand.ExecuteNonQuery();
+							using(SqlCommand InsertCommand = oSQL.GetCommand("INSERT LastKey(Type,LastKey,TableName) VALUES(@Type, @LastKey, @TableName)"))
+							{
+								InsertCommand.Parameters.Add(new SqlParameter("@Type", (int) Index));
+								InsertCommand.Parameters.Add(new SqlParameter("@LastKey", System.Data.SqlDbType.BigInt)).Value = 0;
+								InsertCommand.Parameters.Add(new SqlParameter("@TableName", GetTableName(Index)));
+								InsertCommand.ExecuteNonQuery();
+							}
 						}
 					}
+					finally
+					{
+						if (CountCommand!=null)
+							CountCommand.Dispose();
+					}
+					using(SqlCommand UpdateCommand = oSQL.GetCommand("UPDATE LastKey SET LastKey = LastKey + 1 WHERE Type = " + (int) Index))
+					{
+						UpdateCommand.ExecuteScalar();
+					}
+					using(SqlCommand ReadCommand = oSQL.GetCommand("SELECT LastKey FROM LastKey WHERE Type = " + (int) Index))
+					{
+						result = (int)ReadCommand.ExecuteScalar();
+					}
+					return result;
 				}
-				finally
-				{
-					if (CountCommand!=null)
-						CountCommand.Dispose();
-				}
-				using(SqlCommand UpdateCommand = oSQL.GetCommand("UPDATE LastKey SET LastKey = LastKey + 1 WHERE Type = " + (int) Index))
-				{
-					UpdateCommand.ExecuteScalar();
-				}
-				using(SqlCommand ReadCommand = oSQL.GetCommand("SELECT LastKey FROM LastKey WHERE Type = " + (int) Index))
-				{
-					result = (int)ReadCommand.ExecuteScalar();
-				}
-				return result;
 			}
 
 			private string GetTableName(enumLastKey Index)

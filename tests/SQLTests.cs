@@ -5,6 +5,7 @@ using System.IO;
 using System.Linq;
 using System.Net;
 using System.Net.Sockets;
+using System.Threading.Tasks;
 using csharpdata;
 using Xunit;
 
@@ -88,6 +89,9 @@ namespace tests
 			Assert.Equal("n3", oSQL.GetScalar("select Name from Items where ID = 3"));
 			Assert.Equal(-1, oSQL.GetScalar("select ID from Items where ID = 0", -1));
 			Assert.Equal("default", oSQL.GetScalar("select Name from NoSuchTable", "default"));
+			Assert.Equal(-1, oSQL.GetScalar("select max(ID) from Items where ID = 0", -1));
+			Assert.Equal("default", oSQL.GetScalar("select max(Name) from Items where ID = 0", "default"));
+			Assert.Equal(7.0, oSQL.GetScalar("select count(*) from Items", 0.0));
 		}
 
 		[Fact]
@@ -120,7 +124,9 @@ namespace tests
 			DataRow oRow = oSQL.GetDataRow("select * from Job7 where ID = 2");
 			oRow["Name"] = "changed";
 			oRow["Active"] = true;
-			oSQL.UpdateDataRow(oRow, "Job7", "ID");
+			Assert.True(oSQL.UpdateDataRow(oRow, "Job7", "ID"));
+			oRow["ID"] = 9;
+			Assert.False(oSQL.UpdateDataRow(oRow, "Job7", "ID"));
 			DataTable oTable = oSQL.GetDataTable("select Name, Amount, Active from Job7 order by ID");
 			Assert.Equal(new object[] { "n1", 2.0, true }, oTable.Rows[0].ItemArray);
 			Assert.Equal(new object[] { "changed", 4.0, true }, oTable.Rows[1].ItemArray);
@@ -165,6 +171,15 @@ namespace tests
 			DataTable oTable = oSQL.GetDataTable("select Type, LastKey, TableName from LastKey order by Type");
 			Assert.Equal(new object[] { 10, 2, "Request" }, oTable.Rows[0].ItemArray);
 			Assert.Equal(new object[] { 770, 1, "BookingDetail" }, oTable.Rows[1].ItemArray);
+
+			// two callers at once, each with its own connection, get each key once
+			Func<object[]> fKeys = () =>
+			{
+				SQL.LastKey oKeys = new SQL.LastKey(sConnection);
+				return Enumerable.Range(0, 20).Select(i => oKeys.GetNextKey(SQL.LastKey.enumLastKey.CKEY_ROLE)).ToArray();
+			};
+			object[][] aKeys = Task.WhenAll(Task.Factory.StartNew(fKeys, TaskCreationOptions.LongRunning), Task.Factory.StartNew(fKeys, TaskCreationOptions.LongRunning)).Result;
+			Assert.Equal(Enumerable.Range(1, 40).Cast<object>(), aKeys[0].Concat(aKeys[1]).OrderBy(o => o));
 		}
 	}
 }
