@@ -97,9 +97,9 @@ namespace tests
 		[Fact]
 		public void ExecuteSQL_ChangesData_AndBadSqlFailsAsAsked()
 		{
-			CreateTable(oSQL, "Job5", 2);
-			oSQL.ExecuteSQL("update Job5 set Name = 'changed' where ID = 2");
-			Assert.Equal(new object[] { "n1", "changed" }, Column(oSQL.GetDataTable("select Name from Job5 order by ID")));
+			CreateTable(oSQL, "Statements", 2);
+			oSQL.ExecuteSQL("update Statements set Name = 'changed' where ID = 2");
+			Assert.Equal(new object[] { "n1", "changed" }, Column(oSQL.GetDataTable("select Name from Statements order by ID")));
 			oSQL.ExecuteSQL("update NoSuchTable set Name = 'x'");
 			Assert.Throws<SqlException>(() => oSQL.ExecuteSQL("update NoSuchTable set Name = 'x'", SQL.Failure.Exception));
 		}
@@ -107,12 +107,12 @@ namespace tests
 		[Fact]
 		public void InsertDataRow_ReturnsEachNewRowWithKeyAndDefault()
 		{
-			CreateTable(oSQL, "Job6", 0);
-			DataRow oInput = oSQL.GetDataTable("select Name, Amount, Active, Added from Job6").NewRow();
+			CreateTable(oSQL, "Inserts", 0);
+			DataRow oInput = oSQL.GetDataTable("select Name, Amount, Active, Added from Inserts").NewRow();
 			oInput.ItemArray = new object[] { "first", 1.5, true, new DateTime(2026, 2, 1, 8, 0, 0) };
-			DataRow oFirst = oSQL.InsertDataRow(oInput, "Job6", "ID", "Name, Amount, Active, Added");
+			DataRow oFirst = oSQL.InsertDataRow(oInput, "Inserts", "ID", "Name, Amount, Active, Added");
 			oInput.ItemArray = new object[] { "second", 2.5, false, new DateTime(2026, 2, 2, 8, 0, 0) };
-			DataRow oSecond = oSQL.InsertDataRow(oInput, "Job6", "ID", "Name, Amount, Active, Added");
+			DataRow oSecond = oSQL.InsertDataRow(oInput, "Inserts", "ID", "Name, Amount, Active, Added");
 			Assert.Equal(new object[] { 1, "first", 1.5, true, new DateTime(2026, 2, 1, 8, 0, 0), "none" }, oFirst.ItemArray);
 			Assert.Equal(new object[] { 2, "second", 2.5, false, new DateTime(2026, 2, 2, 8, 0, 0), "none" }, oSecond.ItemArray);
 		}
@@ -120,14 +120,14 @@ namespace tests
 		[Fact]
 		public void UpdateDataRow_StoresChangedColumnsOfThatRowOnly()
 		{
-			CreateTable(oSQL, "Job7", 3);
-			DataRow oRow = oSQL.GetDataRow("select * from Job7 where ID = 2");
+			CreateTable(oSQL, "Updates", 3);
+			DataRow oRow = oSQL.GetDataRow("select * from Updates where ID = 2");
 			oRow["Name"] = "changed";
 			oRow["Active"] = true;
-			Assert.True(oSQL.UpdateDataRow(oRow, "Job7", "ID"));
+			Assert.True(oSQL.UpdateDataRow(oRow, "Updates", "ID"));
 			oRow["ID"] = 9;
-			Assert.False(oSQL.UpdateDataRow(oRow, "Job7", "ID"));
-			DataTable oTable = oSQL.GetDataTable("select Name, Amount, Active from Job7 order by ID");
+			Assert.False(oSQL.UpdateDataRow(oRow, "Updates", "ID"));
+			DataTable oTable = oSQL.GetDataTable("select Name, Amount, Active from Updates order by ID");
 			Assert.Equal(new object[] { "n1", 2.0, true }, oTable.Rows[0].ItemArray);
 			Assert.Equal(new object[] { "changed", 4.0, true }, oTable.Rows[1].ItemArray);
 			Assert.Equal(new object[] { "n3", 6.0, true }, oTable.Rows[2].ItemArray);
