@@ -76,21 +76,16 @@ namespace csharpdata
 		public SqlDataAdapter GetDataAdapter(string sSQL, Failure SilentFail)
 		{
 			SqlConnection oConnection = GetConnection(SilentFail);
+			try
 			{
-				try
-				{
-					SqlDataAdapter oDataAdapter = new SqlDataAdapter(sSQL,oConnection);
-					return oDataAdapter;
-				}
-				catch
-				{
-					if (SilentFail == Failure.Silent) 
-						return null;
-					else
-						throw;
-				}
-			
-				
+				return new SqlDataAdapter(sSQL,oConnection);
+			}
+			catch
+			{
+				if (SilentFail == Failure.Silent) 
+					return null;
+				else
+					throw;
 			}
 
 		}
@@ -154,21 +149,16 @@ namespace csharpdata
 		public SqlCommand GetCommand(string sSQL, Failure SilentFail)
 		{
 			SqlConnection oConnection = GetConnection(Failure.Silent);
+			try
 			{
-				try
-				{
-					SqlCommand oCommand = new SqlCommand(sSQL, oConnection);
-					return oCommand;
-				}
-				catch
-				{
-					if (SilentFail == Failure.Silent) 
-						return null;
-					else
-						throw;
-				}
-			
-				
+				return new SqlCommand(sSQL, oConnection);
+			}
+			catch
+			{
+				if (SilentFail == Failure.Silent) 
+					return null;
+				else
+					throw;
 			}
 
 		}
