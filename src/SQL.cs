@@ -100,13 +100,13 @@ namespace csharpdata
 		public DataTable GetDataTable (string sSQL, Failure SilentFail)
 			
 		{
-			using(SqlDataAdapter GetDataTableAdapter = GetDataAdapter (sSQL, SilentFail)) 
+			using(SqlDataAdapter oDataAdapter = GetDataAdapter (sSQL, SilentFail)) 
 			{
 
 				DataTable oDataTable = new DataTable();
 				try
 				{
-					GetDataTableAdapter.Fill(oDataTable);	
+					oDataAdapter.Fill(oDataTable);	
 					return oDataTable;
 				}
 				catch
@@ -609,11 +609,7 @@ namespace csharpdata
 				// one caller at a time, so that no two callers insert the same type or get the same key
 				lock (oKeyLock)
 				{
-					int result;
-
-					SqlCommand CountCommand;
-					CountCommand = oSQL.GetCommand("SELECT COUNT(*) FROM LastKey WHERE Type = " + (int) Index);
-					try
+					using(SqlCommand CountCommand = oSQL.GetCommand("SELECT COUNT(*) FROM LastKey WHERE Type = " + (int) Index))
 					{
 						// Read the data from the database
 						int count = (int) CountCommand.ExecuteScalar();
@@ -623,16 +619,11 @@ namespace csharpdata
 							using(SqlCommand InsertCommand = oSQL.GetCommand("INSERT LastKey(Type,LastKey,TableName) VALUES(@Type, @LastKey, @TableName)"))
 							{
 								InsertCommand.Parameters.Add(new SqlParameter("@Type", (int) Index));
-								InsertCommand.Parameters.Add(new SqlParameter("@LastKey", System.Data.SqlDbType.BigInt)).Value = 0;
+								InsertCommand.Parameters.Add(new SqlParameter("@LastKey", SqlDbType.BigInt)).Value = 0;
 								InsertCommand.Parameters.Add(new SqlParameter("@TableName", GetTableName(Index)));
 								InsertCommand.ExecuteNonQuery();
 							}
 						}
-					}
-					finally
-					{
-						if (CountCommand!=null)
-							CountCommand.Dispose();
 					}
 					using(SqlCommand UpdateCommand = oSQL.GetCommand("UPDATE LastKey SET LastKey = LastKey + 1 WHERE Type = " + (int) Index))
 					{
@@ -640,9 +631,8 @@ namespace csharpdata
 					}
 					using(SqlCommand ReadCommand = oSQL.GetCommand("SELECT LastKey FROM LastKey WHERE Type = " + (int) Index))
 					{
-						result = (int)ReadCommand.ExecuteScalar();
+						return (int)ReadCommand.ExecuteScalar();
 					}
-					return result;
 				}
 			}
 
