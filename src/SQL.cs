@@ -76,16 +76,20 @@ namespace csharpdata
 		public SqlDataAdapter GetDataAdapter(string sSQL, Failure SilentFail)
 		{
 			SqlConnection oConnection = GetConnection(SilentFail);
-			try
 			{
-				return new SqlDataAdapter(sSQL,oConnection);
-			}
-			catch
-			{
-				if (SilentFail == Failure.Silent) 
-					return null;
-				else
-					throw;
+				try
+				{
+					return new SqlDataAdapter(sSQL,oConnection);
+				}
+				catch
+				{
+					if (SilentFail == Failure.Silent) 
+						return null;
+					else
+						throw;
+				}
+			
+				
 			}
 
 		}
@@ -149,16 +153,20 @@ namespace csharpdata
 		public SqlCommand GetCommand(string sSQL, Failure SilentFail)
 		{
 			SqlConnection oConnection = GetConnection(Failure.Silent);
-			try
 			{
-				return new SqlCommand(sSQL, oConnection);
-			}
-			catch
-			{
-				if (SilentFail == Failure.Silent) 
-					return null;
-				else
-					throw;
+				try
+				{
+					return new SqlCommand(sSQL, oConnection);
+				}
+				catch
+				{
+					if (SilentFail == Failure.Silent) 
+						return null;
+					else
+						throw;
+				}
+			
+				
 			}
 
 		}
